@@ -250,7 +250,7 @@ internal static partial class OpenAiInterpreter
         return JsonSerializer.Serialize(doc.RootElement, JsonOptions.Default);
     }
 
-    internal static void AddRuleArray(List<JsonElement> target, JsonElement root, string property)
+    internal static void AddArray(List<JsonElement> target, JsonElement root, string property)
     {
         // Cloned because the elements would otherwise point into a JsonDocument whose lifetime the
         // caller controls. The clones stay valid after that document is disposed.

@@ -5,9 +5,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Core.Entities;
-using INTEGRATION;
-using Side2.Tool;
 
 internal static partial class OpenAiInterpreter
 {

@@ -143,7 +143,7 @@ internal static partial class OpenAiInterpreter
     /// </summary>
     private static StepResult RunProjectWithCaptureLocal(string root, string projectRelativePath, IReadOnlyList<string> forwardedArgs)
     {
-        var projectPath = Path.Combine(root, projectRelativePath);
+        var projectPath = Path.Combine(root, projectRelativePath.Replace('\\', Path.DirectorySeparatorChar));
         if (!File.Exists(projectPath)) throw new FileNotFoundException("Project not found: " + projectPath);
         var psi = new ProcessStartInfo("dotnet")
         {

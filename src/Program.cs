@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using BrepFaultProbe;
 
 /// <summary>
 /// Command-line entry point that runs the extractor and structural probes as child "dotnet run"
@@ -679,7 +678,7 @@ internal sealed class Program
     /// </summary>
     private static StepResult RunForwardResult(string root, string projectRelativePath, IReadOnlyList<string> forwardedArgs)
     {
-        var projectPath = Path.Combine(root, projectRelativePath);
+        var projectPath = Path.Combine(root, projectRelativePath.Replace('\\', Path.DirectorySeparatorChar));
         if (!File.Exists(projectPath))
         {
             throw new FileNotFoundException($"Project not found: {projectPath}");
