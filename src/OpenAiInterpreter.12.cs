@@ -96,7 +96,7 @@ internal static partial class OpenAiInterpreter
     }
 
     /// <summary>
-    /// Any read or parse failure, or a non-string Source.AssemblyPath, yields an empty string
+    /// Any read or parse failure, or a non-string source.assembly_path, yields an empty string
     /// instead of throwing.
     /// </summary>
     private static string ReadModelPathFromStructure(string structureGraphPath)
@@ -104,7 +104,7 @@ internal static partial class OpenAiInterpreter
         try
         {
             using var document = JsonDocument.Parse(File.ReadAllText(structureGraphPath));
-            if (TryGetPath(document.RootElement, out var source, "Source", "AssemblyPath") &&
+            if (TryGetPath(document.RootElement, out var source, "source", "assembly_path") &&
                 source.ValueKind == JsonValueKind.String)
             {
                 return source.GetString() ?? "";

@@ -284,7 +284,7 @@ internal static partial class OpenAiInterpreter
             {
                 throw new InvalidOperationException("functional_group_descriptions_v1 JSON was not found in AI response.");
             }
-            File.WriteAllText(jsonPath, NormalizeJson(json));
+            File.WriteAllText(jsonPath, NormalizeFunctionalGroupDescriptionsJson(json));
             // The normalized file is read back from disk, so the in-memory descriptions always
             // match what was saved. RootElement is cloned so it stays valid after the JsonDocument
             // is disposed.

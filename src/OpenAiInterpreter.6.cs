@@ -224,11 +224,11 @@ internal static partial class OpenAiInterpreter
         if (!File.Exists(manifestPath)) return new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
         // Clone is needed because each element must outlive the disposed JsonDocument.
         using var doc = JsonDocument.Parse(File.ReadAllText(manifestPath));
-        if (!doc.RootElement.TryGetProperty("components", out var components) || components.ValueKind != JsonValueKind.Array)
+        if (!doc.RootElement.TryGetProperty("entries", out var components) || components.ValueKind != JsonValueKind.Array)
             return new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
         return components.EnumerateArray()
             .Where(item => item.ValueKind == JsonValueKind.Object)
-            .Select(item => new { Id = ReadString(item, "component_id"), Value = item.Clone() })
+            .Select(item => new { Id = ReadString(item, "componentId"), Value = item.Clone() })
             .Where(item => !string.IsNullOrWhiteSpace(item.Id))
             .GroupBy(item => item.Id, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First().Value, StringComparer.OrdinalIgnoreCase);
@@ -238,8 +238,8 @@ internal static partial class OpenAiInterpreter
     {
         var refs = new List<JsonElement>();
         // Evidence whose status is not "ok" yields no image references.
-        if (!ReadString(partCheckEvidence, "status").Equals("ok", StringComparison.OrdinalIgnoreCase)) return refs;
-        if (!partCheckEvidence.TryGetProperty("image_views", out var imageViews) || imageViews.ValueKind != JsonValueKind.Array) return refs;
+        if (!ReadString(partCheckEvidence, "extractionStatus").Equals("ok", StringComparison.OrdinalIgnoreCase)) return refs;
+        if (!partCheckEvidence.TryGetProperty("images", out var imageViews) || imageViews.ValueKind != JsonValueKind.Array) return refs;
 
         foreach (var image in imageViews.EnumerateArray())
         {

@@ -13,14 +13,14 @@ static partial class OpenAiInterpreter
     {
         using var doc = JsonDocument.Parse(File.ReadAllText(structureGraphPath));
         var root = doc.RootElement;
-        // Without SemanticFusionEvidence.primary there is nothing to review, so the method returns
+        // Without semantic_fusion_evidence.primary there is nothing to review, so the method returns
         // an empty list and writes no evidence folders.
-        if (!TryGetPath(root, out var sef, "SemanticFusionEvidence", "primary"))
+        if (!TryGetPath(root, out var sef, "semantic_fusion_evidence", "primary"))
             return new List<ComponentPromptPlan>();
 
-        var productDescription = TryGetPath(root, out var userRoot, "UserContext") ? ReadString(userRoot, "product_description") : "";
-        var purchasedHints = TryGetPath(root, out userRoot, "UserContext") ? ReadStringArrayValue(userRoot, "purchased_component_hints") : new List<string>();
-        var partFunctionProfile = TryGetPath(root, out userRoot, "UserContext") ? ReadString(userRoot, "part_function_profile") : "";
+        var productDescription = TryGetPath(root, out var userRoot, "user_product_context") ? ReadString(userRoot, "product_description") : "";
+        var purchasedHints = TryGetPath(root, out userRoot, "user_product_context") ? ReadStringArrayValue(userRoot, "purchased_component_hints") : new List<string>();
+        var partFunctionProfile = TryGetPath(root, out userRoot, "user_product_context") ? ReadString(userRoot, "part_function_profile") : "";
 
         var packageRoot = sef;
         // An explicit DocumentKind wins; otherwise only a .SLDPRT extension (any case) gives

@@ -158,7 +158,7 @@ internal static partial class OpenAiInterpreter
                 }).ToList(),
                 component_function_highlight_images = ComponentFunctionHighlightImages(plan).Select(image => new
                 {
-                    evidence_name = ReadString(image, "evidence_name"),
+                    evidence_name = ReadString(image, "name"),
                     image_kind = ReadString(image, "image_kind"),
                     view_name = ReadString(image, "view_name"),
                     output_path = ReadString(image, "output_path")

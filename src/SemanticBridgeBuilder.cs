@@ -1023,12 +1023,11 @@ internal static class SemanticBridgeBuilder
         foreach (var p in patches)
         {
             // The patch bounds are stored as an opaque DTO, so they are serialized back to JSON to
-            // read Min and Max. This relies on the DTO serializing to properties named exactly Min
-            // and Max as arrays of at least two numbers.
+            // read min and max, the names Bounds.ToDto gives them, as arrays of two numbers.
             var minNode = JsonSerializer.SerializeToElement(p.Bounds);
-            var min = minNode.GetProperty("Min").EnumerateArray().Select(x => x.GetDouble()).ToArray();
+            var min = minNode.GetProperty("min").EnumerateArray().Select(x => x.GetDouble()).ToArray();
             var maxNode = JsonSerializer.SerializeToElement(p.Bounds);
-            var max = maxNode.GetProperty("Max").EnumerateArray().Select(x => x.GetDouble()).ToArray();
+            var max = maxNode.GetProperty("max").EnumerateArray().Select(x => x.GetDouble()).ToArray();
             var x = pad + (min[0] - bounds.MinX) * scale;
             // The rectangle's top in SVG is the patch's MaxY, since Y is flipped.
             var y = height - pad - (max[1] - bounds.MinY) * scale;
