@@ -296,7 +296,7 @@ internal static partial class OpenAiInterpreter
                 ["display_name"] = plan.DisplayName,
                 ["function_introduction"] = plan.IsPartDocument ? "单零件输入没有装配体功能定位阶段。" : $"该零件为装配体中的 `{plan.DisplayName}`，需要结合 B-rep、图片、接触和配合关系进一步确认功能。",
                 ["assembly_function"] = plan.PartRole,
-                ["related_components"] = new JsonArray(plan.NeighborSummaries.Select(summary => (JsonNode?)JsonValue.Create(ReadString(summary, "display_name"))).Where(value => value != null).ToArray()),
+                ["related_components"] = new JsonArray(plan.NeighborSummaries.Select(summary => (JsonNode?)JsonValue.Create(ReadString(summary, "displayName"))).Where(value => value != null).ToArray()),
                 ["interface_relations"] = new JsonArray(plan.Contacts.Take(8).Select(contact => (JsonNode?)JsonValue.Create(ReadString(contact, "Id"))).Where(value => value != null).ToArray()),
                 ["responsibilities"] = new JsonArray(JsonValue.Create("requires_local_evidence_confirmation")),
                 ["evidence_refs"] = new JsonArray(plan.Features.Take(8).Select(feature => (JsonNode?)JsonValue.Create(ReadString(feature, "Id"))).Where(value => value != null).ToArray()),
