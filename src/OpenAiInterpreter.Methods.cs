@@ -79,13 +79,7 @@ internal static partial class OpenAiInterpreter
                 ?? ExtractJsonObjectWithSchema(result.ResponseText, "mechanical_semantic_graph_v1");
             localSubgraphJson = NormalizeComponentLocalSubgraphJson(localSubgraphJson, plan);
             var contractIssues = ValidateComponentLocalSubgraphContract(localSubgraphJson, plan);
-            result.LocalSubgraphJson = localSubgraphJson ?? "";
-            // "missing" means no JSON was found. "contract_issues" means JSON was found but failed
-            // validation; it is still kept in LocalSubgraphJson and aggregated.
-            result.Status = string.IsNullOrWhiteSpace(localSubgraphJson) ? "missing" : contractIssues.Count == 0 ? "ok" : "contract_issues";
-            result.Message = string.IsNullOrWhiteSpace(localSubgraphJson)
-                ? "No component local subgraph JSON was found."
-                : contractIssues.Count == 0 ? "aggregated from existing AI output" : string.Join("; ", contractIssues);
+            SetLocalSubgraphResult(result, localSubgraphJson, contractIssues, "aggregated from existing AI output");
             result.Iterations.Add(new
             {
                 Iteration = "aggregate-existing",

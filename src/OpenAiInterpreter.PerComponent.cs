@@ -18,6 +18,20 @@ internal static partial class OpenAiInterpreter
     };
 
     /// <summary>
+    /// Keeps the local subgraph on the result and sets its status. "missing" means no JSON was
+    /// found. "contract_issues" means JSON was found but failed validation; it is still kept in
+    /// LocalSubgraphJson and aggregated.
+    /// </summary>
+    private static void SetLocalSubgraphResult(ComponentAiResult result, string? localSubgraphJson, IReadOnlyList<string> contractIssues, string okMessage)
+    {
+        result.LocalSubgraphJson = localSubgraphJson ?? "";
+        result.Status = string.IsNullOrWhiteSpace(localSubgraphJson) ? "missing" : contractIssues.Count == 0 ? "ok" : "contract_issues";
+        result.Message = string.IsNullOrWhiteSpace(localSubgraphJson)
+            ? "No component local subgraph JSON was found."
+            : contractIssues.Count == 0 ? okMessage : string.Join("; ", contractIssues);
+    }
+
+    /// <summary>
     /// Staged per-component interpretation: diagnostic context, component function introductions,
     /// the functional-group split with its evidence and all-face highlight images, group
     /// descriptions and group local subgraphs, then one local subgraph request per feature batch of
@@ -245,11 +259,7 @@ internal static partial class OpenAiInterpreter
                     var localSubgraphJson = ExtractJsonObjectWithSchema(result.ResponseText, "mechanical_component_local_subgraph_v1");
                     localSubgraphJson = NormalizeComponentLocalSubgraphJson(localSubgraphJson!, batch);
                     var contractIssues = ValidateComponentLocalSubgraphContract(localSubgraphJson, batch);
-                    result.LocalSubgraphJson = localSubgraphJson ?? "";
-                    result.Status = string.IsNullOrWhiteSpace(localSubgraphJson) ? "missing" : contractIssues.Count == 0 ? "ok" : "contract_issues";
-                    result.Message = string.IsNullOrWhiteSpace(localSubgraphJson)
-                        ? "No component local subgraph JSON was found."
-                        : contractIssues.Count == 0 ? "local subgraph generated" : string.Join("; ", contractIssues);
+                    SetLocalSubgraphResult(result, localSubgraphJson, contractIssues, "local subgraph generated");
                     neighborRequest = ExtractNeighborDetailRequest(result.LocalSubgraphJson, batch);
                     result.Iterations.Add(new
                     {
