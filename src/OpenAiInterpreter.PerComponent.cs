@@ -276,7 +276,22 @@ internal static partial class OpenAiInterpreter
                 }
                 componentResults.Add(result);
             }
-            File.WriteAllText(interpretationPath, string.Join("\n\n", componentResults.Select(result => result.ResponseText)), new UTF8Encoding(false));
+            // aggregate-existing reads one block per component, so later batches' units and
+            // subgraphs are added to the first batch's block.
+            var interpretation = componentResults[0].ResponseText;
+            if (componentResults.Count > 1 && !string.IsNullOrWhiteSpace(componentResults[0].LocalSubgraphJson) &&
+                JsonNode.Parse(componentResults[0].LocalSubgraphJson) is JsonObject merged)
+            {
+                foreach (var key in new[] { "local_semantic_units", "local_subgraphs" })
+                {
+                    if (merged[key] is not JsonArray items) merged[key] = items = new JsonArray();
+                    foreach (var later in componentResults.Skip(1).Where(result => !string.IsNullOrWhiteSpace(result.LocalSubgraphJson)))
+                        foreach (var item in JsonNode.Parse(later.LocalSubgraphJson)?[key] as JsonArray ?? new JsonArray())
+                            items.Add(CloneJsonNode(item));
+                }
+                interpretation = "```json\n" + merged.ToJsonString(JsonOptions.Default) + "\n```";
+            }
+            File.WriteAllText(interpretationPath, interpretation, new UTF8Encoding(false));
             results.AddRange(componentResults);
         }
 

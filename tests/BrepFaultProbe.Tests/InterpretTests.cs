@@ -15,11 +15,13 @@ public sealed class AssemblyInterpretRun : IDisposable
         StandIn = new OpenAiStandInFixture();
         OutputDir = NewOutputDir();
         Result = Run(StandIn.Environment(), "interpret", AssemblySample, OutputDir, "--purchased-component-hint", "Bearing-1");
+        Graph = JsonNode.Parse(File.ReadAllText(Path.Combine(OutputDir, "mechanical_semantic_graph.json")))!;
     }
 
     public OpenAiStandInFixture StandIn { get; }
     public string OutputDir { get; }
     public Result Result { get; }
+    public JsonNode Graph { get; }
 
     public void Dispose() => StandIn.Dispose();
 }
@@ -60,7 +62,7 @@ public sealed class InterpretTests : IClassFixture<AssemblyInterpretRun>
         }
         Assert.False(Directory.Exists(Path.Combine(run.OutputDir, "component_evidence", "component_2")));
 
-        var coverage = ReadJson("mechanical_semantic_graph.json")["review_coverage"]!;
+        var coverage = run.Graph["review_coverage"]!;
         Assert.Equal(ReviewedComponents, Strings(coverage["reviewed_top_level_component_ids"]));
         Assert.Empty(coverage["review_errors"]!.AsArray());
         var reviewedFeatures = ReadJson("structure_graph.json")["semantic_fusion_evidence"]!["primary"]!["ComponentEvidencePackages"]!.AsArray()
@@ -75,11 +77,16 @@ public sealed class InterpretTests : IClassFixture<AssemblyInterpretRun>
     [Fact]
     public void AggregateExistingRebuildsTheGraphFromSavedAnswers()
     {
+        // The shaft has more than 10 features, so it was answered in two batches.
+        Assert.True(File.Exists(Path.Combine(run.OutputDir, "per_component_ai", "component_1_iter1_batch_02_response.json")));
         File.Delete(Path.Combine(run.OutputDir, "mechanical_semantic_graph.json"));
         var all = Run("aggregate-existing", run.OutputDir);
         Assert.Equal(0, all.ExitCode);
         Assert.Contains("Aggregated 3 component outputs.", all.Output);
-        Assert.Equal(ReviewedComponents, Strings(ReadJson("mechanical_semantic_graph.json")["review_coverage"]!["reviewed_top_level_component_ids"]));
+        Assert.All(ReadJson("aggregate_existing_summary.json")["Components"]!.AsArray(), row => Assert.Equal("ok", (string?)row!["Status"]));
+        var coverage = ReadJson("mechanical_semantic_graph.json")["review_coverage"]!;
+        Assert.Equal(ReviewedComponents, Strings(coverage["reviewed_top_level_component_ids"]));
+        Assert.Equal(Strings(run.Graph["review_coverage"]!["reviewed_local_feature_anchor_ids"]), Strings(coverage["reviewed_local_feature_anchor_ids"]));
 
         var one = Run("aggregate-existing", run.OutputDir, "component_3");
         Assert.Equal(0, one.ExitCode);
