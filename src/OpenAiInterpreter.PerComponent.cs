@@ -282,12 +282,15 @@ internal static partial class OpenAiInterpreter
             if (componentResults.Count > 1 && !string.IsNullOrWhiteSpace(componentResults[0].LocalSubgraphJson) &&
                 JsonNode.Parse(componentResults[0].LocalSubgraphJson) is JsonObject merged)
             {
+                var laterBlocks = componentResults.Skip(1)
+                    .Where(result => !string.IsNullOrWhiteSpace(result.LocalSubgraphJson))
+                    .Select(result => JsonNode.Parse(result.LocalSubgraphJson))
+                    .ToList();
                 foreach (var key in new[] { "local_semantic_units", "local_subgraphs" })
                 {
                     if (merged[key] is not JsonArray items) merged[key] = items = new JsonArray();
-                    foreach (var later in componentResults.Skip(1).Where(result => !string.IsNullOrWhiteSpace(result.LocalSubgraphJson)))
-                        foreach (var item in JsonNode.Parse(later.LocalSubgraphJson)?[key] as JsonArray ?? new JsonArray())
-                            items.Add(CloneJsonNode(item));
+                    foreach (var item in laterBlocks.SelectMany(block => block?[key] as JsonArray ?? new JsonArray()))
+                        items.Add(CloneJsonNode(item));
                 }
                 interpretation = "```json\n" + merged.ToJsonString(JsonOptions.Default) + "\n```";
             }
