@@ -299,20 +299,14 @@ internal static partial class OpenAiInterpreter
     }
 
     /// <summary>
-    /// Maps free-form labels onto four types. Anything unrecognized becomes "feature".
+    /// Maps free-form labels onto the two types this stage allows: "component" or "part" becomes
+    /// "part", and anything else, mate, contact, fit, interface and group labels or relation text
+    /// included, becomes "feature", since interface and functional_group are forbidden here.
     /// </summary>
     private static string NormalizeLocalAnchorType(string anchorType, string primaryView, string patternType, string relationsText)
     {
-        var combined = $"{anchorType} {primaryView} {patternType} {relationsText}".ToLowerInvariant();
-        // Relation text is scanned first, so a unit declared as "part" whose retrieval relations
-        // mention a mate or contact still becomes "interface". The checks are plain substring
-        // tests, so any word containing "fit" or "mate" also matches.
-        if (combined.Contains("mate") || combined.Contains("contact") || combined.Contains("fit") || combined.Contains("interface") || combined.Contains("assembly_contact_fit"))
-            return "interface";
         if (anchorType.Equals("component", StringComparison.OrdinalIgnoreCase) || anchorType.Equals("part", StringComparison.OrdinalIgnoreCase))
             return "part";
-        if (anchorType.Equals("group", StringComparison.OrdinalIgnoreCase) || anchorType.Equals("functional_group", StringComparison.OrdinalIgnoreCase))
-            return "functional_group";
         return "feature";
     }
 

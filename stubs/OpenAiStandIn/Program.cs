@@ -563,6 +563,7 @@ static class StandIn
             features = Strs(At(input, "chunk"), "target_feature_ids").Select(id => new JsonObject { ["Id"] = id }).ToList();
         var contacts = Objs(input, "adjacent_contacts");
         var mates = Objs(input, "adjacent_mates");
+        var contactFaces = contacts.SelectMany(c => Face(c, "A").Concat(Face(c, "B"))).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var role = FirstNonEmpty(Str(profile, "assembly_function", "part_role"), RoleCn(Str(component, "Category") + " " + display), "零件主体结构");
 
         var units = new List<JsonObject>();
@@ -589,7 +590,8 @@ static class StandIn
                                                       Strs(i, "highlight_face_refs").Any(r => faceRefs.Contains(r, StringComparer.OrdinalIgnoreCase)))
                                           .Select(ImageName));
             var bundle = Bundle(componentId, instance, scope, display, Distinct(new[] { id }.Concat(faceRefs)), measurements);
-            units.Add(Unit(NextId(), "feature", id, "feature_local_geometry", FeatureView(type),
+            // A feature whose faces touch a neighbour is seen from the contact-fit view.
+            units.Add(Unit(NextId(), "feature", id, "feature_local_geometry", faceRefs.Any(contactFaces.Contains) ? "assembly_contact_fit" : FeatureView(type),
                 $"该零件上有一处{KindCn(type)}特征，由{faceRefs.Count}个面组成{dims}。",
                 $"{KindCn(type)}特征，关联面数量为{faceRefs.Count}", $"{KindCn(type)}局部结构，服务于{role}", "局部特征的加工可达性与加工面边界",
                 ["local_feature"], [Tag(type)], ["局部特征位于零件主体上"],
@@ -637,8 +639,7 @@ static class StandIn
     };
 
     // retrieval_sentence is put together from Chinese words and numbers only (no names, types or
-    // ids from the input), so it holds neither judgement words nor raw B-rep ids. primary_view and
-    // pattern_type avoid the words the per-component normaliser reads as an interface anchor.
+    // ids from the input), so it holds neither judgement words nor raw B-rep ids.
     static JsonObject Unit(string localId, string anchorType, string anchorId, string patternType, string primaryView, string sentence,
         string geometricFact, string mechanicalRole, string semantics, string[] roles, string[] tags, string[] relations,
         List<string> images, JsonObject bundle, string dedupKey)

@@ -72,6 +72,9 @@ public sealed class InterpretTests : IClassFixture<AssemblyInterpretRun>
         Assert.Equal(reviewedFeatures, Strings(coverage["reviewed_local_feature_anchor_ids"]));
         Assert.Equal(ReviewedComponents.Length, (int)coverage["counts_by_required_anchor_type"]!["part"]!);
         Assert.NotEmpty(coverage["reviewed_local_interface_anchor_ids"]!.AsArray());
+        // A feature answered from the contact-fit view stays a feature anchor.
+        Assert.Contains(run.Graph["local_semantic_units"]!.AsArray(),
+            unit => (string?)unit!["primary_view"] == "assembly_contact_fit" && (string?)unit["anchor_type"] == "feature");
     }
 
     [Fact]
