@@ -155,11 +155,12 @@ internal static partial class OpenAiInterpreter
         psi.ArgumentList.Add("--");
         foreach (var arg in forwardedArgs) psi.ArgumentList.Add(arg);
         using var process = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start project: " + projectRelativePath);
-        // Reading stdout to the end before stderr can block if the child fills the stderr pipe
-        // first. Both reads come before WaitForExit, so the exit code is read only after the
-        // streams close.
+        // Stderr is drained in the background while stdout is read, so a child that fills the
+        // stderr pipe first cannot block. Both reads end before WaitForExit, so the exit code is
+        // read only after the streams close.
+        var stderrTask = process.StandardError.ReadToEndAsync();
         var stdout = process.StandardOutput.ReadToEnd();
-        var stderr = process.StandardError.ReadToEnd();
+        var stderr = stderrTask.GetAwaiter().GetResult();
         process.WaitForExit();
         return new StepResult { Project = projectRelativePath, ExitCode = process.ExitCode, StandardOutput = stdout, StandardError = stderr };
     }

@@ -708,10 +708,11 @@ internal sealed class Program
         }
 
         using var process = Process.Start(psi) ?? throw new InvalidOperationException($"Failed to start project: {projectRelativePath}");
-        // Stdout is read to the end before stderr. A child that fills the stderr pipe while stdout
-        // is still open can block both processes.
+        // Stderr is drained in the background while stdout is read to the end, so a child that
+        // fills the stderr pipe while stdout is still open cannot block either process.
+        var stdErrTask = process.StandardError.ReadToEndAsync();
         var stdOut = process.StandardOutput.ReadToEnd();
-        var stdErr = process.StandardError.ReadToEnd();
+        var stdErr = stdErrTask.GetAwaiter().GetResult();
         process.WaitForExit();
 
         return new StepResult
