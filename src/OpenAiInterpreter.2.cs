@@ -258,10 +258,11 @@ internal static partial class OpenAiInterpreter
             return;
         }
 
-        var prompt = BuildFunctionalGroupDescriptionPrompt(outputDir, plans, groups, diagnosticContext);
-        File.WriteAllText(promptPath, prompt);
         try
         {
+            // Built inside the try, so an unreadable interface_subset.json ends in the fallback.
+            var prompt = BuildFunctionalGroupDescriptionPrompt(outputDir, plans, groups, diagnosticContext);
+            File.WriteAllText(promptPath, prompt);
             // Any apiMode other than "responses" uses the chat completions request shape and
             // endpoint.
             object request = apiMode == "responses"

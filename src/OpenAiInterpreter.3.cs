@@ -95,7 +95,7 @@ internal static partial class OpenAiInterpreter {
     /// <summary>
     /// Round-trips rootValue through the serializer so a typed object and a JsonObject can be
     /// handled alike. Group ids match case-insensitively. Descriptions with a blank id are dropped.
-    /// Two descriptions whose ids differ only in case make ToDictionary throw.
+    /// When ids repeat, ignoring case, the last description wins.
     /// </summary>
     private static void AssignFunctionalGroupDescriptions(IReadOnlyList<ComponentPromptPlan> plans, object rootValue) {
         var root = JsonSerializer.SerializeToNode(rootValue, JsonOptions.Default) as JsonObject;
@@ -104,7 +104,8 @@ internal static partial class OpenAiInterpreter {
         var byGroupId = groupsArray.OfType<JsonObject>()
             .Select(group => new { Id = NodeString(group, "group_id"), Group = group })
             .Where(item => !string.IsNullOrWhiteSpace(item.Id))
-            .ToDictionary(item => item.Id, item => item.Group, StringComparer.OrdinalIgnoreCase);
+            .GroupBy(item => item.Id, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.Last().Group, StringComparer.OrdinalIgnoreCase);
         foreach (var plan in plans) {
             var planGroups = plan.FunctionalGroupContext["groups"] as JsonArray;
             if (planGroups == null) continue;
@@ -197,11 +198,13 @@ internal static partial class OpenAiInterpreter {
             WriteJsonFile(jsonPath, new { schema = "functional_group_local_subgraphs_v1", generation_mode = "disabled_or_no_groups", function_groups = Array.Empty<object>(), functional_group_local_subgraphs = Array.Empty<object>() });
             return;
         }
-        var prompt = BuildFunctionalGroupLocalSubgraphPrompt(outputDir, plans, groups, diagnosticContext);
-        // The prompt and raw response are saved before parsing, so a failing call still leaves
-        // both on disk. UTF8Encoding(false) writes the files without a BOM.
-        File.WriteAllText(promptPath, prompt, new UTF8Encoding(false));
         try {
+            // The prompt is built inside the try, so an unreadable descriptions file or
+            // interface_subset.json also ends in the fallback.
+            var prompt = BuildFunctionalGroupLocalSubgraphPrompt(outputDir, plans, groups, diagnosticContext);
+            // The prompt and raw response are saved before parsing, so a failing call still leaves
+            // both on disk. UTF8Encoding(false) writes the files without a BOM.
+            File.WriteAllText(promptPath, prompt, new UTF8Encoding(false));
             var request = apiMode == "responses"
                 ? BuildResponsesRequest(model, prompt)
                 : BuildChatCompletionsRequest(model, prompt, Array.Empty<string>());
