@@ -339,12 +339,11 @@ static partial class OpenAiInterpreter
         {
             var requested = requestedNeighborIds.ToHashSet(StringComparer.OrdinalIgnoreCase);
             var allowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".jpg", ".jpeg", ".png", ".webp" };
-            // Neighbor images are found by substring: any image file under outputDir whose full
-            // path contains a requested id, ignoring case, is added. A short id can therefore
-            // match unrelated files.
+            // Neighbor images are found by id: any image file under outputDir whose full path
+            // holds a requested id as a whole token, ignoring case, is added.
             primary.AddRange(Directory.EnumerateFiles(outputDir, "*.*", SearchOption.AllDirectories)
                 .Where(path => allowed.Contains(Path.GetExtension(path)))
-                .Where(path => requested.Any(id => path.Contains(id, StringComparison.OrdinalIgnoreCase)))
+                .Where(path => requested.Any(id => ContainsId(path, id)))
                 .Where(File.Exists));
         }
 

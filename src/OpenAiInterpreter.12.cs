@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 internal static partial class OpenAiInterpreter
 {
@@ -20,14 +21,20 @@ internal static partial class OpenAiInterpreter
             return true;
         }
 
-        // Matching is a case-insensitive substring test over the joined identity text. A short
-        // component id can therefore match inside a longer id or a path segment.
+        // Matching is a case-insensitive search for each id as a whole token of the joined
+        // identity text; an empty plan id matches nothing.
         var identity = $"{ReadString(image, "HighlightComponentId")} {ReadString(image, "HighlightPlanId")} {ReadString(image, "OutputPath")} {ReadString(image, "ViewName")}";
-        // If a package plan id is empty, Contains("") is true, so every image matches that clause.
-        return identity.Contains(componentId, StringComparison.OrdinalIgnoreCase) ||
-               identity.Contains(ReadString(package, "AssemblyContextImagePlanId"), StringComparison.OrdinalIgnoreCase) ||
-               identity.Contains(ReadString(package, "PartImagePlanId"), StringComparison.OrdinalIgnoreCase);
+        return ContainsId(identity, componentId) ||
+               ContainsId(identity, ReadString(package, "AssemblyContextImagePlanId")) ||
+               ContainsId(identity, ReadString(package, "PartImagePlanId"));
     }
+
+    /// <summary>
+    /// True when id stands in text, ignoring case, with no letter or digit right before or after
+    /// it, so "component_1" is found in "component_1_top.png" but not in "component_10".
+    /// </summary>
+    internal static bool ContainsId(string text, string id) =>
+        id.Length > 0 && Regex.IsMatch(text, $"(?<![A-Za-z0-9]){Regex.Escape(id)}(?![A-Za-z0-9])", RegexOptions.IgnoreCase);
 
     private static JsonElement BuildImageEvidenceRef(string outputDir, JsonElement image)
     {

@@ -570,8 +570,8 @@ internal sealed class Program
     }
 
     /// <summary>
-    /// An image matches if any component or plan ID appears anywhere in its joined text, including
-    /// its output path. This is a substring test, so the ID "P1" also matches text containing
+    /// An image matches if any component or plan ID appears as a whole token anywhere in its
+    /// joined text, including its output path, so the ID "P1" does not match text containing
     /// "P10".
     /// </summary>
     private static bool MatchesComponentImage(
@@ -588,17 +588,17 @@ internal sealed class Program
             ReadString(image, "OutputPath"),
             ReadString(image, "ViewName"),
             ReadString(image, "HighlightFeatureId"));
-        if (!string.IsNullOrWhiteSpace(componentId) && text.Contains(componentId, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(componentId) && OpenAiInterpreter.ContainsId(text, componentId))
         {
             return true;
         }
 
-        if (!string.IsNullOrWhiteSpace(partImagePlanId) && text.Contains(partImagePlanId, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(partImagePlanId) && OpenAiInterpreter.ContainsId(text, partImagePlanId))
         {
             return true;
         }
 
-        if (!string.IsNullOrWhiteSpace(assemblyContextImagePlanId) && text.Contains(assemblyContextImagePlanId, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(assemblyContextImagePlanId) && OpenAiInterpreter.ContainsId(text, assemblyContextImagePlanId))
         {
             return true;
         }
