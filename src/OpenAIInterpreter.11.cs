@@ -504,11 +504,10 @@ static partial class OpenAiInterpreter
         var reviewScope = ReadString(component, "ReviewScope");
         var faceCount = ReadInt(component, "FaceCount");
         var cylinderFaceCount = ReadInt(component, "CylinderFaceCount");
-        // A missing or non-array BBoxMm is left as default (Undefined). Serializing that element
-        // may throw rather than write null.
-        JsonElement bbox = component.TryGetProperty("BBoxMm", out var bboxValue) && bboxValue.ValueKind == JsonValueKind.Array
+        // A missing or non-array BBoxMm is written as null.
+        JsonElement? bbox = component.TryGetProperty("BBoxMm", out var bboxValue) && bboxValue.ValueKind == JsonValueKind.Array
             ? bboxValue.Clone()
-            : default;
+            : null;
 
         return JsonSerializer.SerializeToElement(new
         {

@@ -57,9 +57,10 @@ internal static partial class OpenAiInterpreter
         try
         {
             // Only the chat_completions request carries images. The responses request sends the
-            // prompt text alone, so the list stays empty there. At most 12 images are attached.
+            // prompt text alone, so the list stays empty there. At most maxImages images are
+            // attached.
             var componentFunctionHighlightImagePaths = apiMode == "chat_completions"
-                ? CollectComponentFunctionHighlightImagePaths(plans, 12)
+                ? CollectComponentFunctionHighlightImagePaths(plans, maxImages)
                 : new List<string>();
             var request = apiMode == "responses"
                 ? BuildResponsesRequest(model, prompt)
