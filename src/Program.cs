@@ -175,12 +175,13 @@ internal sealed class Program
             RunForwardResult(root, "tools\\model-diagnostics\\SectionBrepExtractor\\SectionBrepExtractor.csproj", primaryArgs)
         };
         // The structural probe is given no output directory. Its evidence is read from a fixed
-        // path under runtime, so a file left by an earlier run for another model would be read if
-        // the probe writes nothing.
+        // path under runtime, so a file left there by an earlier run is deleted first, and a
+        // probe that writes nothing leaves no evidence of another model to read.
+        var structuralEvidencePath = Path.Combine(root, "runtime", "structural_fault_probe", "structural_fault_evidence.json");
+        if (File.Exists(structuralEvidencePath)) File.Delete(structuralEvidencePath);
         steps.Add(RunForwardResult(root, "tools\\model-diagnostics\\StructuralFaultProbe\\StructuralFaultProbe.csproj", new[] { assemblyPath }));
 
         var primaryReportPath = Path.Combine(primaryDir, "section_brep_report.json");
-        var structuralEvidencePath = Path.Combine(root, "runtime", "structural_fault_probe", "structural_fault_evidence.json");
 
         // Checking the report file is not enough on its own. A report left in primaryDir by an
         // earlier run could still exist after the extractor failed, which is why Ok and the
