@@ -246,6 +246,7 @@ internal static partial class OpenAiInterpreter
             var iterations = new List<object>();
             var currentPrompt = prompt;
             var finalText = "";
+            var finalRawPath = rawPath;
             AiSelfEvolutionRequest? lastRequest = null;
             for (var iteration = 1; iteration <= Math.Max(1, maxIterations); iteration++)
             {
@@ -262,6 +263,7 @@ internal static partial class OpenAiInterpreter
                 // disk.
                 var iterationRawPath = iteration == 1 ? rawPath : Path.Combine(outputDir, $"ai_response_iter{iteration}.json");
                 File.WriteAllText(iterationRawPath, raw, new UTF8Encoding(false));
+                finalRawPath = iterationRawPath;
                 if (!response.IsSuccessStatusCode)
                 {
                     return new AiCallResult
@@ -346,7 +348,7 @@ internal static partial class OpenAiInterpreter
                         : "AI interpretation and local subgraph collection generated."
                     : "AI interpretation generated, but local subgraph collection was not found or could not be parsed.",
                 ResultPath = resultPath,
-                RawResponsePath = rawPath,
+                RawResponsePath = finalRawPath,
                 SelfEvolutionPath = evolutionPath,
                 MechanicalSemanticGraphPath = File.Exists(semanticGraphPath) ? semanticGraphPath : "",
                 MechanicalSemanticGraphStatus = mechanicalSemanticGraphStatus
