@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 internal static class SemanticBridgeBuilder
 {
@@ -607,6 +608,10 @@ internal static class SemanticBridgeBuilder
         // A point with fewer than two coordinates becomes the origin here instead of throwing.
         var a = Point2(edge.Start);
         var b = Point2(edge.End);
+        // The edge's own box in millimetres, with its corners mapped like start_norm and end_norm.
+        var box = Bounds.FromPoints(new[] { a, b });
+        var boxMin = bounds.Normalize(new[] { box.MinX, box.MinY });
+        var boxMax = bounds.Normalize(new[] { box.MaxX, box.MaxY });
         return new
         {
             id = edge.Id,
@@ -621,7 +626,7 @@ internal static class SemanticBridgeBuilder
             role = edge.Role,
             chord_length_mm = Math.Round(Distance(a, b), 4),
             orientation = Orientation(a, b),
-            bbox_norm = Bounds.FromPoints(new[] { a, b }).ToDto(),
+            bbox_norm = new { min = boxMin, max = boxMax, width = Math.Round(boxMax[0] - boxMin[0], 6), height = Math.Round(boxMax[1] - boxMin[1], 6) },
             attributes = edge.Attributes
         };
     }
@@ -1256,9 +1261,10 @@ internal static class SemanticBridgeBuilder
     private static bool SameRef(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// This is a plain substring match in any language, ignoring case, so a longer name that
-    /// contains one of these words also counts as sleeve-like.
+    /// contains one of these words also counts as sleeve-like; "ring" counts only where no letter
+    /// comes before it, so bearing and spring are not rings.
     /// </summary>
-    private static bool IsSleeveText(string value) => value.Contains("套", StringComparison.OrdinalIgnoreCase) || value.Contains("sleeve", StringComparison.OrdinalIgnoreCase) || value.Contains("bushing", StringComparison.OrdinalIgnoreCase) || value.Contains("spacer", StringComparison.OrdinalIgnoreCase) || value.Contains("ring", StringComparison.OrdinalIgnoreCase);
+    private static bool IsSleeveText(string value) => value.Contains("套", StringComparison.OrdinalIgnoreCase) || value.Contains("sleeve", StringComparison.OrdinalIgnoreCase) || value.Contains("bushing", StringComparison.OrdinalIgnoreCase) || value.Contains("spacer", StringComparison.OrdinalIgnoreCase) || Regex.IsMatch(value, "(?<![a-z])ring", RegexOptions.IgnoreCase);
     /// <summary>
     /// String JsonElement values are unwrapped so the result has no quotes. Other values use
     /// ToString, and a missing or null value becomes an empty string.
