@@ -103,10 +103,10 @@ internal static partial class OpenAiInterpreter
                                   (needs.ValueKind == JsonValueKind.True || needs.ValueKind == JsonValueKind.False) &&
                                   needs.GetBoolean(),
                 MissingFacts = root.TryGetProperty("missing_facts", out var missing) && missing.ValueKind == JsonValueKind.Array
-                    ? missing.EnumerateArray().Select(x => x.GetString() ?? "").Where(x => x.Length > 0).ToList()
+                    ? missing.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString() ?? "").Where(x => x.Length > 0).ToList()
                     : [],
                 SupportedNextActions = root.TryGetProperty("supported_next_actions", out var actions) && actions.ValueKind == JsonValueKind.Array
-                    ? actions.EnumerateArray().Select(x => x.GetString() ?? "").Where(x => x.Length > 0).ToList()
+                    ? actions.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString() ?? "").Where(x => x.Length > 0).ToList()
                     : [],
                 Reason = root.TryGetProperty("reason", out var reason) && reason.ValueKind == JsonValueKind.String ? reason.GetString() ?? "" : ""
             };

@@ -207,7 +207,8 @@ Use these rules only while extracting local diagnostic evidence. They are not fi
             return "front_support_frame";
         }
 
-        if (text.Contains("腕关节螺钉1") || text.Contains("腕关节电机1") || text.Contains("法兰-1") ||
+        if (text.Contains("腕关节螺钉1") || text.Contains("腕关节电机1") ||
+            text.Contains("法兰-1") && !plan.AdjacentComponentIds.Contains("component_18", StringComparer.OrdinalIgnoreCase) ||
             text.Contains("csf-8-2xh-f (3) body-1"))
         {
             return "wrist_drive_module_1";
