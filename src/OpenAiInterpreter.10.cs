@@ -269,7 +269,7 @@ internal static partial class OpenAiInterpreter
         unit["knowledge_scope"] = plan.KnowledgeScope;
         if (string.IsNullOrWhiteSpace(NodeString(unit, "component_id"))) unit["component_id"] = plan.ComponentId;
         if (string.IsNullOrWhiteSpace(NodeString(unit, "instance_name"))) unit["instance_name"] = plan.InstanceName;
-        var normalizedAnchorType = NormalizeLocalAnchorType(NodeString(unit, "anchor_type"), NodeString(unit, "primary_view"), NodeString(unit, "pattern_type"), JsonNodeText(unit["retrieval_relations"]));
+        var normalizedAnchorType = NormalizeLocalAnchorType(NodeString(unit, "anchor_type"));
         unit["anchor_type"] = normalizedAnchorType;
         // A unit without local_id gets a random eight-character suffix, which differs on every
         // run. The anchor step below replaces it whenever an anchor_id exists, so only anchorless
@@ -299,11 +299,12 @@ internal static partial class OpenAiInterpreter
     }
 
     /// <summary>
-    /// Maps free-form labels onto the two types this stage allows: "component" or "part" becomes
-    /// "part", and anything else, mate, contact, fit, interface and group labels or relation text
-    /// included, becomes "feature", since interface and functional_group are forbidden here.
+    /// Maps a free-form anchor label onto the two types this stage allows: "component" or "part"
+    /// becomes "part", and anything else, mate, contact, fit, interface and group labels included,
+    /// becomes "feature", since interface and functional_group are forbidden here. The unit's
+    /// view and relation words play no part.
     /// </summary>
-    private static string NormalizeLocalAnchorType(string anchorType, string primaryView, string patternType, string relationsText)
+    private static string NormalizeLocalAnchorType(string anchorType)
     {
         if (anchorType.Equals("component", StringComparison.OrdinalIgnoreCase) || anchorType.Equals("part", StringComparison.OrdinalIgnoreCase))
             return "part";
