@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using System.Net.Http;
-using System.Text;
 
 internal static partial class OpenAiInterpreter
 {

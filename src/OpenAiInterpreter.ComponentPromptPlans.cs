@@ -1,13 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-static partial class OpenAiInterpreter
+internal static partial class OpenAiInterpreter
 {
     private static List<ComponentPromptPlan> BuildComponentPromptPlans(string structureGraphPath, string outputDir)
     {

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-static partial class OpenAiInterpreter
+internal static partial class OpenAiInterpreter
 {
     /// <summary>
     /// Builds a low-confidence subgraph per named group when the normal subgraph output is

@@ -1,12 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
-static partial class OpenAiInterpreter
+internal static partial class OpenAiInterpreter
 {
     private static JsonObject BuildSubgraphFromUnit(JsonObject unit)
     {

@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace WorkUserPartFitSimulation;
 
 internal sealed class ComponentRadiusFact
