@@ -273,11 +273,11 @@ internal sealed class ComponentPromptPlan
 
     public string DiagnosticStage =>
         IsPartDocument
-            ? "single_part_check"
-            : "group_internal_part_check";
+            ? DiagnosticFlowTerms.StageSinglePartCheck
+            : DiagnosticFlowTerms.StageGroupInternalPartCheck;
 
     public string KnowledgeScope =>
-        "part_knowledge";
+        DiagnosticFlowTerms.KnowledgeScopePart;
 
     public string ComponentId { get; set; } = "";
     public string InstanceName { get; set; } = "";

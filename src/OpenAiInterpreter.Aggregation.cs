@@ -278,10 +278,10 @@ Component evidence JSON:
             schema = "mechanical_semantic_graph_v1",
             graph_stage = "per_component_local_subgraph_collection",
             stages = new {
-                order = new[] { "functional_group_check", "group_internal_part_check" },
+                order = new[] { DiagnosticFlowTerms.StageFunctionalGroupCheck, DiagnosticFlowTerms.StageGroupInternalPartCheck },
                 preconditions = "Functional-group units use assembly_knowledge. Part/feature units generated after group checking use part_knowledge.",
-                functional_group_check = new { stage = "functional_group_check", schema = "assembly_knowledge", owns = new[] { "functional_group", "interface" } },
-                group_internal_part_check = new { stage = "group_internal_part_check", schema = "part_knowledge", owns = new[] { "part", "feature" } }
+                functional_group_check = new { stage = DiagnosticFlowTerms.StageFunctionalGroupCheck, schema = DiagnosticFlowTerms.KnowledgeScopeAssembly, owns = new[] { "functional_group", "interface" } },
+                group_internal_part_check = new { stage = DiagnosticFlowTerms.StageGroupInternalPartCheck, schema = DiagnosticFlowTerms.KnowledgeScopePart, owns = new[] { "part", "feature" } }
             },
             source_structure_graph_ref = structureGraphPath,
             generation_unit = new {

@@ -24,8 +24,8 @@ internal static partial class OpenAiInterpreter
             {
                 ["local_id"] = $"fg_unit_{index:000}",
                 ["linked_subgraph_id"] = subgraphId,
-                ["diagnostic_stage"] = "functional_group_check",
-                ["knowledge_scope"] = "assembly_knowledge",
+                ["diagnostic_stage"] = DiagnosticFlowTerms.StageFunctionalGroupCheck,
+                ["knowledge_scope"] = DiagnosticFlowTerms.KnowledgeScopeAssembly,
                 ["anchor_type"] = "functional_group",
                 ["anchor_id"] = groupId,
                 ["pattern_type"] = "functional_group_interface",
@@ -61,8 +61,8 @@ internal static partial class OpenAiInterpreter
         {
             ["schema"] = "functional_group_local_subgraphs_v1",
             ["generation_mode"] = "fallback_after_functional_group_description",
-            ["diagnostic_stage"] = "functional_group_check",
-            ["knowledge_scope"] = "assembly_knowledge",
+            ["diagnostic_stage"] = DiagnosticFlowTerms.StageFunctionalGroupCheck,
+            ["knowledge_scope"] = DiagnosticFlowTerms.KnowledgeScopeAssembly,
             ["allowed_anchor_types"] = new JsonArray("functional_group", "interface"),
             ["forbidden_anchor_types"] = new JsonArray("part", "feature"),
             ["message"] = message,

@@ -13,14 +13,14 @@ internal static partial class OpenAiInterpreter {
             var root = JsonNode.Parse(json) as JsonObject;
             if (root == null) return NormalizeJson(json);
             root["schema"] = "functional_group_descriptions_v1";
-            root["diagnostic_stage"] = "functional_group_check";
-            root["knowledge_scope"] = "assembly_knowledge";
+            root["diagnostic_stage"] = DiagnosticFlowTerms.StageFunctionalGroupCheck;
+            root["knowledge_scope"] = DiagnosticFlowTerms.KnowledgeScopeAssembly;
             root["evidence_boundary"] = "component_function_profiles + interface_subset only; excludes all_face_highlights and full per-face image inventories";
             var groups = root["groups"] as JsonArray;
             if (groups != null) {
                 foreach (var group in groups.OfType<JsonObject>()) {
-                    group["diagnostic_stage"] = "functional_group_check";
-                    group["knowledge_scope"] = "assembly_knowledge";
+                    group["diagnostic_stage"] = DiagnosticFlowTerms.StageFunctionalGroupCheck;
+                    group["knowledge_scope"] = DiagnosticFlowTerms.KnowledgeScopeAssembly;
                     // Each list field is filled with an empty array only when absent or JSON null,
                     // so the Markdown writer and later stages can treat the fields as arrays. A
                     // value of the wrong type, such as a string, is kept as it is.
@@ -63,8 +63,8 @@ internal static partial class OpenAiInterpreter {
             var groupId = NodeString(group, "group_id");
             array.Add(new JsonObject {
                 ["group_id"] = groupId,
-                ["diagnostic_stage"] = "functional_group_check",
-                ["knowledge_scope"] = "assembly_knowledge",
+                ["diagnostic_stage"] = DiagnosticFlowTerms.StageFunctionalGroupCheck,
+                ["knowledge_scope"] = DiagnosticFlowTerms.KnowledgeScopeAssembly,
                 ["function_summary"] = "该功能组由直接配合或 B-rep 几何接触关系连接，需要结合接口子集确认整体功能。",
                 ["member_component_functions"] = CloneJsonNode(group["member_components"]) ?? new JsonArray(),
                 ["working_principle"] = "通过功能组内的接触面、配合面、同轴或贴合候选关系实现定位、支撑、导向、传力或连接。",
@@ -79,8 +79,8 @@ internal static partial class OpenAiInterpreter {
         return new JsonObject {
             ["schema"] = "functional_group_descriptions_v1",
             ["generation_mode"] = generationMode,
-            ["diagnostic_stage"] = "functional_group_check",
-            ["knowledge_scope"] = "assembly_knowledge",
+            ["diagnostic_stage"] = DiagnosticFlowTerms.StageFunctionalGroupCheck,
+            ["knowledge_scope"] = DiagnosticFlowTerms.KnowledgeScopeAssembly,
             ["message"] = message,
             ["groups"] = array
         };
@@ -233,15 +233,15 @@ internal static partial class OpenAiInterpreter {
             var root = JsonNode.Parse(json) as JsonObject;
             if (root == null) return NormalizeJson(json);
             root["schema"] = "functional_group_local_subgraphs_v1";
-            root["diagnostic_stage"] = "functional_group_check";
-            root["knowledge_scope"] = "assembly_knowledge";
+            root["diagnostic_stage"] = DiagnosticFlowTerms.StageFunctionalGroupCheck;
+            root["knowledge_scope"] = DiagnosticFlowTerms.KnowledgeScopeAssembly;
             root["allowed_anchor_types"] = new JsonArray("functional_group", "interface");
             root["forbidden_anchor_types"] = new JsonArray("part", "feature");
             var units = root["local_semantic_units"] as JsonArray;
             if (units != null) {
                 foreach (var unit in units.OfType<JsonObject>()) {
-                    unit["diagnostic_stage"] = "functional_group_check";
-                    unit["knowledge_scope"] = "assembly_knowledge";
+                    unit["diagnostic_stage"] = DiagnosticFlowTerms.StageFunctionalGroupCheck;
+                    unit["knowledge_scope"] = DiagnosticFlowTerms.KnowledgeScopeAssembly;
                     var anchorType = NodeString(unit, "anchor_type");
                     if (string.IsNullOrWhiteSpace(anchorType) || anchorType.Equals("part", StringComparison.OrdinalIgnoreCase) || anchorType.Equals("feature", StringComparison.OrdinalIgnoreCase)) {
                         unit["anchor_type"] = "functional_group";
@@ -262,11 +262,11 @@ internal static partial class OpenAiInterpreter {
     private static string BuildFunctionalGroupLocalSubgraphPrompt(string outputDir, IReadOnlyList<ComponentPromptPlan> plans, IReadOnlyList<JsonObject> groups, DiagnosticContextArtifacts diagnosticContext) {
         var evidence = new {
             schema = "functional_group_local_subgraph_input_v1",
-            function_group_stage = "functional_group_check",
-            knowledge_scope = "assembly_knowledge",
+            function_group_stage = DiagnosticFlowTerms.StageFunctionalGroupCheck,
+            knowledge_scope = DiagnosticFlowTerms.KnowledgeScopeAssembly,
             instruction = "Generate functional-group local subgraphs before any part-level checking.",
             boundary = "Use functional-group descriptions, component function profiles, interface_subset.json, B-rep contact/mate/interface facts, and assembly/function-group dynamic scout cards only. Do not use all_face_highlights or full per-face images.",
-            stage_policy = new { stage = "functional_group_check", scope = "assembly_knowledge", allowed_anchor_types = new[] { "functional_group", "interface" }, forbidden_anchor_types = new[] { "part", "feature" }, knowledge_library = "assembly/function-group knowledge library only" },
+            stage_policy = new { stage = DiagnosticFlowTerms.StageFunctionalGroupCheck, scope = DiagnosticFlowTerms.KnowledgeScopeAssembly, allowed_anchor_types = new[] { "functional_group", "interface" }, forbidden_anchor_types = new[] { "part", "feature" }, knowledge_library = "assembly/function-group knowledge library only" },
             functional_group_descriptions_path = diagnosticContext.FunctionalGroupDescriptionsPath,
             functional_group_descriptions = File.Exists(diagnosticContext.FunctionalGroupDescriptionsPath) ? JsonNode.Parse(File.ReadAllText(diagnosticContext.FunctionalGroupDescriptionsPath)) : null,
             functional_groups = groups.Select(group => {
@@ -286,8 +286,7 @@ internal static partial class OpenAiInterpreter {
         };
         var evidenceJson = JsonSerializer.Serialize(evidence, JsonOptions.Default);
         // In this interpolated verbatim string, doubled quotes and doubled braces produce literal
-        // JSON. Items such as {"functional_group_check"} interpolate constant strings into the
-        // schema example.
+        // JSON; the stage and scope names come from DiagnosticFlowTerms.
         return $@"You are a mechanical assembly diagnostic expert. Answer in Chinese.
 
 Task:
@@ -304,14 +303,14 @@ Return schema:
 {{
   ""schema"": ""functional_group_local_subgraphs_v1"",
   ""generation_mode"": ""ai_after_functional_group_description_before_part_checks"",
-  ""diagnostic_stage"": ""{"functional_group_check"}"",
-  ""knowledge_scope"": ""{"assembly_knowledge"}"",
+  ""diagnostic_stage"": ""{DiagnosticFlowTerms.StageFunctionalGroupCheck}"",
+  ""knowledge_scope"": ""{DiagnosticFlowTerms.KnowledgeScopeAssembly}"",
   ""local_semantic_units"": [
     {{
       ""local_id"": ""fg_unit_001"",
       ""linked_subgraph_id"": ""fg_subgraph_001"",
-      ""diagnostic_stage"": ""{"functional_group_check"}"",
-      ""knowledge_scope"": ""{"assembly_knowledge"}"",
+      ""diagnostic_stage"": ""{DiagnosticFlowTerms.StageFunctionalGroupCheck}"",
+      ""knowledge_scope"": ""{DiagnosticFlowTerms.KnowledgeScopeAssembly}"",
       ""anchor_type"": ""functional_group"",
       ""anchor_id"": ""functional_group_001"",
       ""pattern_type"": ""functional_group_interface"",
