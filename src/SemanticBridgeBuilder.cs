@@ -638,20 +638,20 @@ internal static class SemanticBridgeBuilder
         var sectionEdgeCount = sectionViews.Sum(v => v.Report.SketchGraph.Edges.Count);
         // Relation types are compared with exact, case-sensitive strings, so "Contact" would not
         // be counted.
-        var contacts = sectionViews.Sum(v => v.Report.SketchGraph.Relations.Count(r => r.Type == "contact"));
-        var outsideAdjacency = sectionViews.Sum(v => v.Report.SketchGraph.Relations.Count(r => r.Type == "adjacent_to_outside"));
+        var contactCount = sectionViews.Sum(v => v.Report.SketchGraph.Relations.Count(r => r.Type == "contact"));
+        var outsideAdjacencyCount = sectionViews.Sum(v => v.Report.SketchGraph.Relations.Count(r => r.Type == "adjacent_to_outside"));
         // Structural evidence is expected to be a JSON array of per-assembly reports. Any other
         // kind counts as no components and no cylinder faces, which adds two reasons.
-        var components = structuralEvidenceRoot.ValueKind == JsonValueKind.Array ? structuralEvidenceRoot.EnumerateArray().ToList() : new List<JsonElement>();
+        var reports = structuralEvidenceRoot.ValueKind == JsonValueKind.Array ? structuralEvidenceRoot.EnumerateArray().ToList() : new List<JsonElement>();
         // ComponentCount is taken from each report's own field, not by counting its Components
         // array. A non-integer or missing value counts as 0.
-        var componentCount = components.Sum(a => GetInt(a, "ComponentCount"));
-        var cylinderFaces = components.SelectMany(a => GetArray(a, "Components")).SelectMany(c => GetArray(c, "CylinderFaces")).Count();
+        var componentCount = reports.Sum(report => GetInt(report, "ComponentCount"));
+        var cylinderFaceCount = reports.SelectMany(report => GetArray(report, "Components")).SelectMany(c => GetArray(c, "CylinderFaces")).Count();
         if (sectionViews.Count < 2) reasons.Add("Only one section view is available; non-axisymmetric features, ports, slots, and local access gaps may be missed.");
-        if (contacts == 0) reasons.Add("No contact relations were extracted; fit/contact semantics are weak.");
-        if (outsideAdjacency == 0) reasons.Add("No outside-adjacent edges were extracted; external accessibility cannot be evaluated.");
+        if (contactCount == 0) reasons.Add("No contact relations were extracted; fit/contact semantics are weak.");
+        if (outsideAdjacencyCount == 0) reasons.Add("No outside-adjacent edges were extracted; external accessibility cannot be evaluated.");
         if (componentCount == 0) reasons.Add("No 3D component facts were extracted.");
-        if (cylinderFaces == 0) reasons.Add("No cylindrical faces were extracted; sleeve/hole/shaft semantics are weak.");
+        if (cylinderFaceCount == 0) reasons.Add("No cylindrical faces were extracted; sleeve/hole/shaft semantics are weak.");
         // This reason fires only for more than 80 edges summed over all views when fewer than 3
         // views exist. With 3 or more views it never fires, however large the graph.
         if (sectionEdgeCount > 80 && sectionViews.Count < 3) reasons.Add("The section graph is complex; additional section views are recommended.");
@@ -672,10 +672,10 @@ internal static class SemanticBridgeBuilder
             {
                 ["section_view_count"] = sectionViews.Count,
                 ["edge_count_total"] = sectionEdgeCount,
-                ["contact_relation_count_total"] = contacts,
-                ["outside_adjacency_count_total"] = outsideAdjacency,
+                ["contact_relation_count_total"] = contactCount,
+                ["outside_adjacency_count_total"] = outsideAdjacencyCount,
                 ["component_count"] = componentCount,
-                ["cylinder_face_count"] = cylinderFaces
+                ["cylinder_face_count"] = cylinderFaceCount
             }
         };
     }
@@ -754,10 +754,10 @@ internal static class SemanticBridgeBuilder
             var sketch = view.Report.SketchGraph;
             // Edges with a blank owner are excluded. Grouping is case-sensitive, so owners
             // differing only in case become separate candidates.
-            foreach (var owner in sketch.Edges.GroupBy(e => e.Owner).Where(g => !string.IsNullOrWhiteSpace(g.Key)))
+            foreach (var ownerEdges in sketch.Edges.GroupBy(e => e.Owner).Where(g => !string.IsNullOrWhiteSpace(g.Key)))
             {
-                var outside = owner.Where(e => IsEdgeOutsideAdjacent(sketch, e)).ToList();
-                var contact = owner.Where(e => EdgeHasContact(sketch, e)).ToList();
+                var outside = ownerEdges.Where(e => IsEdgeOutsideAdjacent(sketch, e)).ToList();
+                var contact = ownerEdges.Where(e => EdgeHasContact(sketch, e)).ToList();
                 // outer is a subset of outside, so an outer boundary edge that is outside-adjacent
                 // counts twice in the confidence below.
                 var outer = outside.Where(e => e.Role == "outer_boundary_candidate").ToList();
@@ -768,8 +768,8 @@ internal static class SemanticBridgeBuilder
                 {
                     id = "component_local_access_and_fit_subgraph",
                     view_id = view.Id,
-                    owner = owner.Key,
-                    category = MostCommonAttribute(owner, "component_category"),
+                    owner = ownerEdges.Key,
+                    category = MostCommonAttribute(ownerEdges, "component_category"),
                     outside_adjacent_edge_ids = outside.Select(e => e.Id).ToList(),
                     contact_edge_ids = contact.Select(e => e.Id).ToList(),
                     outer_boundary_edge_ids = outer.Select(e => e.Id).ToList(),
@@ -779,11 +779,11 @@ internal static class SemanticBridgeBuilder
         }
         // This groups by exact component name, so names differing only in case are treated as
         // separate components here, while the pair loop below treats them as the same.
-        foreach (var grouped in radiusFacts.GroupBy(f => f.ComponentName))
+        foreach (var componentFaces in radiusFacts.GroupBy(f => f.ComponentName))
         {
             // Faces without a radius are dropped first. A component whose faces all lack a radius
             // gives no outer-radius fact.
-            var top = grouped.Where(f => f.RadiusMm.HasValue).OrderByDescending(f => f.RadiusMm).FirstOrDefault();
+            var top = componentFaces.Where(f => f.RadiusMm.HasValue).OrderByDescending(f => f.RadiusMm).FirstOrDefault();
             if (top != null)
             {
                 candidates.Add(new
@@ -892,8 +892,8 @@ internal static class SemanticBridgeBuilder
     }
 
     /// <summary>
-    /// This splits the bounds into a columns by rows grid. Row 0 is at MinY, the bottom, even
-    /// though the SVG draws it at the bottom of the image. Invalid bounds give an empty list.
+    /// This splits the bounds into a columns by rows grid. Row 0 is at MinY, the bottom; the SVG
+    /// flips Y, so it is drawn at the bottom of the image too. Invalid bounds give an empty list.
     /// </summary>
     private static List<PatchNode> BuildPatches(Canonical2DSketchGraph sketch, Bounds bounds, int columns, int rows)
     {
@@ -1025,10 +1025,9 @@ internal static class SemanticBridgeBuilder
         {
             // The patch bounds are stored as an opaque DTO, so they are serialized back to JSON to
             // read min and max, the names Bounds.ToDto gives them, as arrays of two numbers.
-            var minNode = JsonSerializer.SerializeToElement(p.Bounds);
-            var min = minNode.GetProperty("min").EnumerateArray().Select(x => x.GetDouble()).ToArray();
-            var maxNode = JsonSerializer.SerializeToElement(p.Bounds);
-            var max = maxNode.GetProperty("max").EnumerateArray().Select(x => x.GetDouble()).ToArray();
+            var boundsNode = JsonSerializer.SerializeToElement(p.Bounds);
+            var min = boundsNode.GetProperty("min").EnumerateArray().Select(x => x.GetDouble()).ToArray();
+            var max = boundsNode.GetProperty("max").EnumerateArray().Select(x => x.GetDouble()).ToArray();
             var x = pad + (min[0] - bounds.MinX) * scale;
             // The rectangle's top in SVG is the patch's MaxY, since Y is flipped.
             var y = height - pad - (max[1] - bounds.MinY) * scale;

@@ -42,7 +42,7 @@ internal sealed class Bounds
     {
         // Edges whose Start or End holds fewer than two values contribute the origin point (0, 0)
         // instead of being dropped.
-        return FromPoints(edges.SelectMany(e => new[] { SemanticBridgeBuilderPoint(e.Start), SemanticBridgeBuilderPoint(e.End) }));
+        return FromPoints(edges.SelectMany(e => new[] { Point2(e.Start), Point2(e.End) }));
     }
 
     public static Bounds FromPoints(IEnumerable<double[]> points)
@@ -95,7 +95,7 @@ internal sealed class Bounds
         height = Math.Round(Height, 4)
     };
 
-    private static double[] SemanticBridgeBuilderPoint(double[] point) => point.Length >= 2 ? new[] { point[0], point[1] } : new[] { 0.0, 0.0 };
+    private static double[] Point2(double[] point) => point.Length >= 2 ? new[] { point[0], point[1] } : new[] { 0.0, 0.0 };
 }
 
 internal sealed class SectionBrepReport
