@@ -209,7 +209,7 @@ internal sealed class Program
 
         // This step only filters the first report into part-check files. It does not run the
         // extractor again.
-        var outputAssemblyReportPath = WriteAssemblyEvidenceAlias(primaryReportPath, outputDir);
+        var partCheckManifestPath = WritePartCheckExtractions(primaryReportPath, outputDir);
 
         var sections = new List<SectionViewReport>
         {
@@ -262,8 +262,8 @@ internal sealed class Program
                 {
                     Project = s.Project,
                     s.ExitCode,
-                    StdOut = Trim(s.StandardOutput),
-                    StdErr = Trim(s.StandardError)
+                    StdOut = FirstLines(s.StandardOutput),
+                    StdErr = FirstLines(s.StandardError)
                 }),
                 Outputs = new
                 {
@@ -274,7 +274,7 @@ internal sealed class Program
                     artifact.PromptPath,
                     artifact.MechanicalSemanticGraphContractPath,
                     SelfEvolutionAuditPath = artifact.SelfEvolutionAuditPath,
-                    AssemblyFeatureReportPath = outputAssemblyReportPath,
+                    AssemblyFeatureReportPath = partCheckManifestPath,
                     ai.ResultPath,
                     ai.RawResponsePath,
                     ai.SelfEvolutionPath,
@@ -326,7 +326,7 @@ internal sealed class Program
     /// only data already in the first report. Returns the manifest path even when the report has no
     /// usable ComponentEvidencePackages, in which case the manifest has zero entries.
     /// </summary>
-    private static string WriteAssemblyEvidenceAlias(string primaryReportPath, string outputDir)
+    private static string WritePartCheckExtractions(string primaryReportPath, string outputDir)
     {
         var partCheckRoot = Path.Combine(outputDir, "part_check_extractions");
         Directory.CreateDirectory(partCheckRoot);
@@ -440,7 +440,7 @@ internal sealed class Program
         var features = allFeatures
             .Where(feature =>
                 featureIds.Contains(ReadString(feature, "Id")) ||
-                (featureIds.Count == 0 && FeatureMatchesPackage(package, ReadString(feature, "ComponentName"), ReadString(feature, "ComponentPath"))))
+                (featureIds.Count == 0 && ComponentMatchesPackage(package, ReadString(feature, "ComponentName"), ReadString(feature, "ComponentPath"))))
             .Select(feature => feature.Clone())
             .ToList();
         // Only the IDs of the features actually selected are used later to match images and
@@ -455,7 +455,7 @@ internal sealed class Program
         var brepFaces = allFaces
             .Where(face =>
                 faceRefs.Contains(BuildComponentFaceRef(face)) ||
-                (faceRefs.Count == 0 && FeatureMatchesPackage(package, ReadString(face, "ComponentName"), ReadString(face, "ComponentPath"))))
+                (faceRefs.Count == 0 && ComponentMatchesPackage(package, ReadString(face, "ComponentName"), ReadString(face, "ComponentPath"))))
             .Select(face => face.Clone())
             .ToList();
 
@@ -535,7 +535,7 @@ internal sealed class Program
     /// ignoring case, or both paths present and equal as full paths. An invalid path string makes
     /// Path.GetFullPath throw.
     /// </summary>
-    private static bool FeatureMatchesPackage(JsonElement package, string componentName, string componentPath)
+    private static bool ComponentMatchesPackage(JsonElement package, string componentName, string componentPath)
     {
         var instanceName = ReadString(package, "InstanceName");
         var displayName = ReadString(package, "DisplayName");
@@ -728,7 +728,7 @@ internal sealed class Program
     /// Keeps at most the first 20 non-empty lines, so manifests stay small while still holding the
     /// start of each step's output.
     /// </summary>
-    private static string Trim(string text)
+    private static string FirstLines(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return "";
         var lines = text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
