@@ -237,7 +237,7 @@ Component evidence JSON:
             // Empty output records the result's own Message when it has one, and otherwise a
             // generic note, so the audit carries the upstream reason.
             if (string.IsNullOrWhiteSpace(result.LocalSubgraphJson)) {
-                documentErrors.Add(new { scope = "part", file = result.ComponentId, ErrorMessage = FirstNonEmpty([result.Message, "component AI output missing"]) });
+                documentErrors.Add(new { scope = "part", file = result.ComponentId, ErrorMessage = FirstNonEmpty(result.Message, "component AI output missing") });
                 continue;
             }
             try {
@@ -317,10 +317,9 @@ Component evidence JSON:
             missing_facts = missingFacts,
             evidence_index = evidenceIndex
         };
-        // The Replace swaps the "interface" key for an identical string, so it leaves the output
-        // unchanged; the anonymous member is declared as @interface only because interface is a C#
-        // keyword, and the serializer already writes it as "interface".
-        return JsonSerializer.Serialize(graph, JsonOptions.Default).Replace("\"interface\":", "\"interface\":", StringComparison.Ordinal);
+        // The anonymous member is declared as @interface only because interface is a C# keyword;
+        // the serializer writes it as "interface".
+        return JsonSerializer.Serialize(graph, JsonOptions.Default);
     }
 
     private static List<string> FunctionalGroupIdsForPlans(IReadOnlyList<ComponentPromptPlan> plans) {

@@ -9,14 +9,13 @@ internal static partial class OpenAiInterpreter
         var root = doc.RootElement;
         // Without semantic_fusion_evidence.primary there is nothing to review, so the method returns
         // an empty list and writes no evidence folders.
-        if (!TryGetPath(root, out var sef, "semantic_fusion_evidence", "primary"))
+        if (!TryGetPath(root, out var packageRoot, "semantic_fusion_evidence", "primary"))
             return new List<ComponentPromptPlan>();
 
         var productDescription = TryGetPath(root, out var userRoot, "user_product_context") ? ReadString(userRoot, "product_description") : "";
         var purchasedHints = TryGetPath(root, out userRoot, "user_product_context") ? ReadStringArrayValue(userRoot, "purchased_component_hints") : new List<string>();
         var partFunctionProfile = TryGetPath(root, out userRoot, "user_product_context") ? ReadString(userRoot, "part_function_profile") : "";
 
-        var packageRoot = sef;
         // An explicit DocumentKind wins; otherwise only a .SLDPRT extension (any case) gives
         // "part", and every other file gives "".
         var documentKind = FirstNonEmpty(ReadString(packageRoot, "DocumentKind"), Path.GetExtension(ReadString(packageRoot, "Path")).Equals(".SLDPRT", StringComparison.OrdinalIgnoreCase) ? "part" : "");
@@ -32,7 +31,7 @@ internal static partial class OpenAiInterpreter
         var faces = ReadArray(packageRoot, "AssemblyFaces");
         var renderViews = TryGetPath(packageRoot, out var imageExport, "ImageExport") ? ReadArray(imageExport, "Views") : new List<JsonElement>();
         var partCheckByComponent = LoadPartCheckEvidenceByComponent(outputDir);
-        var featureGraph = TryGetPath(packageRoot, out var fg, "FeatureGraph") ? ReadArray(fg, "Features") : new List<JsonElement>();
+        var graphFeatures = TryGetPath(packageRoot, out var featureGraph, "FeatureGraph") ? ReadArray(featureGraph, "Features") : new List<JsonElement>();
         // ToDictionary throws on a repeated Id (ignoring case), whereas componentsByName below
         // keeps the first match for a repeated InstanceName.
         var componentsById = assemblyComponents
@@ -68,7 +67,7 @@ internal static partial class OpenAiInterpreter
             // When the package lists no FeatureIds, features are matched by component name and
             // path instead; a non-empty list turns that fallback off completely, even if none of
             // its Ids are found.
-            var selectedFeatures = featureGraph
+            var selectedFeatures = graphFeatures
                 .Where(f => featureIds.Contains(ReadString(f, "Id")) || (featureIds.Count == 0 && SameComponentByNameAndPath(package, ReadString(f, "ComponentName"), ReadString(f, "ComponentPath"))))
                 .Select(f => f.Clone())
                 .ToList();

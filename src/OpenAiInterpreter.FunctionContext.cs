@@ -7,7 +7,7 @@ internal static partial class OpenAiInterpreter
     private static JsonObject BuildUserPartFunctionProfile(ComponentPromptPlan plan)
     {
         var profile = plan.UserPartFunctionProfile.Trim();
-        var node = new JsonObject
+        return new JsonObject
         {
             ["schema"] = "user_part_function_profile_v1",
             ["component_id"] = plan.ComponentId,
@@ -25,7 +25,6 @@ internal static partial class OpenAiInterpreter
             ["evidence_refs"] = new JsonArray("user_part_function_profile"),
             ["confidence"] = string.IsNullOrWhiteSpace(profile) ? "missing" : "user_supplied"
         };
-        return node;
     }
 
     private static JsonObject ComponentFunctionProfileForPrompt(ComponentPromptPlan plan)

@@ -201,13 +201,13 @@ internal static partial class OpenAiInterpreter
     private static string InferShapeHint(ComponentPromptPlan plan)
     {
         // Only the first 8 features are scanned for shape words.
-        var feat = $"{plan.InstanceName} {plan.DisplayName} {string.Join(' ', plan.Features.Take(8).Select(f => f.GetRawText()))}".ToLowerInvariant();
+        var text = $"{plan.InstanceName} {plan.DisplayName} {string.Join(' ', plan.Features.Take(8).Select(f => f.GetRawText()))}".ToLowerInvariant();
         List<string> hints = new();
-        if (feat.Contains("hole")) hints.Add("hole_features");
-        if (feat.Contains("screw") || feat.Contains("shaft")) hints.Add("shaft_or_screw_like");
-        if (feat.Contains("slider")) hints.Add("slider_like");
-        if (feat.Contains("support") || feat.Contains("bracket") || feat.Contains("flange")) hints.Add("bracket_or_flange_like");
-        if (feat.Contains("joint") || feat.Contains("cap") || feat.Contains("spherical")) hints.Add("joint_cap_or_spherical_interface");
+        if (text.Contains("hole")) hints.Add("hole_features");
+        if (text.Contains("screw") || text.Contains("shaft")) hints.Add("shaft_or_screw_like");
+        if (text.Contains("slider")) hints.Add("slider_like");
+        if (text.Contains("support") || text.Contains("bracket") || text.Contains("flange")) hints.Add("bracket_or_flange_like");
+        if (text.Contains("joint") || text.Contains("cap") || text.Contains("spherical")) hints.Add("joint_cap_or_spherical_interface");
         // The face-count hint applies only when no name or feature word matched.
         if (hints.Count == 0 && plan.Faces.Count >= 30) hints.Add("multi_face_structural_part");
         if (hints.Count == 0) hints.Add("general_part");

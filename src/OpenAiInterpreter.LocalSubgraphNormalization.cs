@@ -9,10 +9,10 @@ internal static partial class OpenAiInterpreter
         IReadOnlyList<ComponentPromptPlan> plans,
         IReadOnlyList<ComponentAiResult> results)
     {
-        var context = Path.Combine(outputDir, "diagnostic_context");
-        Directory.CreateDirectory(context);
-        var jsonPath = Path.Combine(context, "component_function_introductions.json");
-        var mdPath = Path.Combine(context, "component_function_introductions.md");
+        var contextDir = Path.Combine(outputDir, "diagnostic_context");
+        Directory.CreateDirectory(contextDir);
+        var jsonPath = Path.Combine(contextDir, "component_function_introductions.json");
+        var mdPath = Path.Combine(contextDir, "component_function_introductions.md");
         var rows = new JsonArray();
         var md = new StringBuilder();
         md.AppendLine("# 各零件功能介绍");
@@ -106,11 +106,11 @@ internal static partial class OpenAiInterpreter
         try { root = JsonNode.Parse(result.LocalSubgraphJson) as JsonObject; }
         catch { yield break; }
         if (root is null) yield break;
-        if (root["component_function_profile"] is JsonObject single) yield return CloneJsonObject(single, result);
+        if (root["component_function_profile"] is JsonObject single) yield return CloneProfileWithResultSource(single, result);
         if (root["component_function_profiles"] is JsonArray array)
         {
             foreach (var profile in array.OfType<JsonObject>())
-                yield return CloneJsonObject(profile, result);
+                yield return CloneProfileWithResultSource(profile, result);
         }
     }
 
@@ -118,7 +118,7 @@ internal static partial class OpenAiInterpreter
     /// Tags each copy with the batch and result path it came from, so a chosen profile can be
     /// traced back to its model output.
     /// </summary>
-    private static JsonObject CloneJsonObject(JsonObject source, ComponentAiResult result)
+    private static JsonObject CloneProfileWithResultSource(JsonObject source, ComponentAiResult result)
     {
         var clone = CloneJsonNode(source) as JsonObject ?? new JsonObject();
         clone["source_batch_id"] = result.BatchId;
@@ -226,14 +226,12 @@ internal static partial class OpenAiInterpreter
                 foreach (var unit in units.OfType<JsonObject>())
                     NormalizeLocalSemanticUnit(unit, plan);
             }
-            var subgraphs = root["local_subgraphs"] as JsonArray;
             // The guard tests the units array, not the subgraphs array, so any model-supplied
             // local_subgraphs is replaced whenever at least one semantic unit exists and is kept
             // untouched only when units are absent or empty.
             if (units is not null && units.Count > 0)
             {
-                subgraphs = BuildSubgraphsForLocalUnits(units);
-                root["local_subgraphs"] = subgraphs;
+                root["local_subgraphs"] = BuildSubgraphsForLocalUnits(units);
             }
             // Fills in a default "no request" so downstream readers can rely on the object and its
             // three keys existing.
@@ -314,11 +312,11 @@ internal static partial class OpenAiInterpreter
         // keys and dropping any extra ones.
         if (current is JsonObject existing)
         {
-            var clone = new JsonObject();
-            clone["geometric_fact_for_retrieval"] = FirstNonEmpty(NodeString(existing, "geometric_fact_for_retrieval"), NodeString(unit, "retrieval_sentence"));
-            clone["mechanical_role"] = FirstNonEmpty(NodeString(existing, "mechanical_role"), JoinNodeValues(unit["retrieval_semantic_roles"]), JoinNodeValues(unit["inferred_functions"]));
-            clone["process_assembly_maintenance_semantics"] = FirstNonEmpty(NodeString(existing, "process_assembly_maintenance_semantics"), JoinNodeValues(unit["retrieval_fact_tags"]), JoinNodeValues(unit["retrieval_relations"]));
-            return clone;
+            var chain = new JsonObject();
+            chain["geometric_fact_for_retrieval"] = FirstNonEmpty(NodeString(existing, "geometric_fact_for_retrieval"), NodeString(unit, "retrieval_sentence"));
+            chain["mechanical_role"] = FirstNonEmpty(NodeString(existing, "mechanical_role"), JoinNodeValues(unit["retrieval_semantic_roles"]), JoinNodeValues(unit["inferred_functions"]));
+            chain["process_assembly_maintenance_semantics"] = FirstNonEmpty(NodeString(existing, "process_assembly_maintenance_semantics"), JoinNodeValues(unit["retrieval_fact_tags"]), JoinNodeValues(unit["retrieval_relations"]));
+            return chain;
         }
         var fallback = new JsonObject();
         // A plain-string chain is taken as the geometric fact.
