@@ -101,8 +101,8 @@ internal static partial class OpenAiInterpreter
             ComponentCount = plans.Count,
             RequestedComponentIds = requestedComponentIds,
             MechanicalSemanticGraphPath = semanticGraphPath,
-            ComponentFunctionIntroductionDir = functionIntroductionArtifacts.Item1,
-            ComponentFunctionIntroductionIndexPath = functionIntroductionArtifacts.Item2,
+            ComponentFunctionIntroductionDir = functionIntroductionArtifacts.JsonPath,
+            ComponentFunctionIntroductionIndexPath = functionIntroductionArtifacts.MarkdownPath,
             ComponentLocalSubgraphCollectionPath = collectionPath,
             AiInterpretationMarkdownPath = markdownPath,
             Components = results.Select(result => new
@@ -129,7 +129,7 @@ internal static partial class OpenAiInterpreter
     /// Runs another project in Release mode through dotnet run and captures its output. Everything
     /// after "--" is passed to that program, not to dotnet.
     /// </summary>
-    private static StepResult RunProjectWithCaptureLocal(string root, string projectRelativePath, IReadOnlyList<string> forwardedArgs)
+    private static StepResult RunProjectWithCapture(string root, string projectRelativePath, IReadOnlyList<string> forwardedArgs)
     {
         var projectPath = Path.Combine(root, projectRelativePath.Replace('\\', Path.DirectorySeparatorChar));
         if (!File.Exists(projectPath)) throw new FileNotFoundException("Project not found: " + projectPath);
@@ -159,7 +159,7 @@ internal static partial class OpenAiInterpreter
         return new StepResult { Project = projectRelativePath, ExitCode = process.ExitCode, StandardOutput = stdout, StandardError = stderr };
     }
 
-    private static string SummarizeLocal(string text)
+    private static string Summarize(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return "";
         text = text.Trim();
@@ -370,9 +370,7 @@ internal static partial class OpenAiInterpreter
     /// Any request, including values below 1, comes out as 1. So component local subgraphs get a
     /// single iteration whatever is asked for.
     /// </summary>
-    private static int ClampComponentLocalSubgraphIterations(
-        int requestedIterations) =>
-        requestedIterations < 1 ? 1 : 1;
+    private static int ClampComponentLocalSubgraphIterations(int requestedIterations) => 1;
 
     private static bool ShouldRunComponentLocalSubgraphIteration(int iteration, int maxIterations)
         => iteration <= maxIterations;

@@ -186,7 +186,6 @@ internal static partial class OpenAiInterpreter
                 .Where(id => !string.IsNullOrWhiteSpace(id))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             var dedupKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var linkedSubgraphIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var featureAnchors = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             var unitIndex = 0;
@@ -201,12 +200,6 @@ internal static partial class OpenAiInterpreter
                 var anchorId = FirstNonEmpty(ReadString(unit, "anchor_id"), ReadFactBundleAnchorId(unit));
                 var retrievalSentence = ReadString(unit, "retrieval_sentence");
                 var dedupKey = ReadString(unit, "dedup_key");
-                if (!string.IsNullOrWhiteSpace(anchorId))
-                {
-                    // linkedSubgraphIds is filled here, but nothing later in this method reads it.
-                    linkedSubgraphIds.Add(anchorId);
-                }
-
                 if (anchorType.Equals("feature", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(anchorId))
                 {
                     featureAnchors.Add(anchorId);

@@ -164,7 +164,7 @@ internal static partial class OpenAiInterpreter
                     .Select(item => (JsonNode?)BuildFunctionalGroupAllFaceHighlightPlanGroup(item.Id, "functional_group_evidence/" + SanitizeFileName(item.Id), item.Members))
                     .ToArray())
             });
-            renderStep = RunProjectWithCaptureLocal(root, sectionBrepExtractorProject, new[]
+            renderStep = RunProjectWithCapture(root, sectionBrepExtractorProject, new[]
             {
                 ReadModelPathFromStructure(structureGraphPath),
                 "--all-face-highlight-plan",
@@ -315,8 +315,8 @@ internal static partial class OpenAiInterpreter
             {
                 renderStep.Project,
                 renderStep.ExitCode,
-                StdOut = SummarizeLocal(renderStep.StandardOutput),
-                StdErr = SummarizeLocal(renderStep.StandardError)
+                StdOut = Summarize(renderStep.StandardOutput),
+                StdErr = Summarize(renderStep.StandardError)
             },
             Components = results.Select(result => new { result.ComponentId, result.BatchId, result.Status, result.Message, result.Iterations }),
             MechanicalSemanticGraphStatus = "parsed",

@@ -367,7 +367,8 @@ internal static partial class OpenAiInterpreter
                     }
                     if (!unit.TryGetProperty("fact_bundle", out var factBundle) || factBundle.ValueKind != JsonValueKind.Object)
                         issues.Add("local_semantic_units[" + id + "] missing fact_bundle object");
-                    // A missing secondary_views property fails this check, as a non-array would.
+                    // ReadStringArray gives an empty list, never null, for a missing or non-array
+                    // secondary_views, so this check adds no issue.
                     if (ReadStringArray(unit, "secondary_views") is null)
                         issues.Add("local_semantic_units[" + id + "] secondary_views must be an array");
                     // If fact_bundle is missing, factBundle is default, and CountArray treats a
