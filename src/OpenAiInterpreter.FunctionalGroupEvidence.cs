@@ -104,9 +104,8 @@ internal static partial class OpenAiInterpreter
                     ["face_index"] = faceIndex,
                     ["face_kind"] = ReadString(face, "FaceKind"),
                     ["feature_id"] = featureId,
-                    ["views"] = new JsonArray("isometric")
-                    , ["preferred_direction_mm"] = new JsonArray(1d, 1d, 1d)
-                    ,
+                    ["views"] = new JsonArray("isometric"),
+                    ["preferred_direction_mm"] = new JsonArray(1d, 1d, 1d),
                     ["output_relative_directory"] = Path.Combine(groupRelativeDir, "all_face_highlights", SanitizeFileName(plan.ComponentId)).Replace('\\', '/'),
                     ["output_file_stem"] = featureId
                 });

@@ -58,9 +58,7 @@ internal static partial class OpenAiInterpreter
                 ? BuildResponsesRequest(model, prompt)
                 : BuildChatCompletionsRequest(model, prompt, componentFunctionHighlightImagePaths);
             var endpoint = apiMode == "responses" ? baseUrl + "/responses" : baseUrl + "/chat/completions";
-            // Serialize<object> serializes the runtime type of the request, whichever builder
-            // produced it.
-            using var content = new StringContent(JsonSerializer.Serialize<object>(request, JsonOptions.Default), Encoding.UTF8, "application/json");
+            using var content = new StringContent(JsonSerializer.Serialize(request, JsonOptions.Default), Encoding.UTF8, "application/json");
             using var response = await http.PostAsync(endpoint, content);
             var raw = await response.Content.ReadAsStringAsync();
             // The raw body is saved before the status check, so an error response is still kept on
