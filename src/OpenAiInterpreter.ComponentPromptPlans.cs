@@ -238,7 +238,7 @@ internal static partial class OpenAiInterpreter
         foreach (var p in geometry.EnumerateObject())
         {
             // Only number, string and array values are shown; nested objects, booleans and nulls
-            // are skipped but still occupy no slot. Numbers keep their raw JSON text, so 2.50
+            // are skipped and take no slot. Numbers keep their raw JSON text, so 2.50
             // stays "2.50".
             if (p.Value.ValueKind == JsonValueKind.Number) parts.Add($"{p.Name}={p.Value.GetRawText()}");
             else if (p.Value.ValueKind == JsonValueKind.String) parts.Add($"{p.Name}={p.Value.GetString()}");

@@ -135,10 +135,9 @@ internal static partial class OpenAiInterpreter {
                 // AssignFunctionalGroupDescriptions therefore widens the token overlap.
                 var queryText = planGroup.ToJsonString(JsonOptions.Default);
                 var queryTokens = TokenizeInspectionText(queryText);
-                // The score counts card tokens that also appear in the query. It counts duplicates
-                // only if TokenizeInspectionText returns repeats. Ties sort by rule id for stable
-                // output. Cards scoring zero are never attached, so a group can get an empty
-                // array.
+                // The score counts the distinct card tokens that also appear in the query. Ties sort
+                // by rule id for stable output. Cards scoring zero are never attached, so a group
+                // can get an empty array.
                 var matches = cards
                     .Select(card => new { Card = card, Score = TokenizeInspectionText(card.SearchText).Count(queryTokens.Contains) })
                     .Where(item => item.Score > 0)

@@ -99,7 +99,7 @@ internal static partial class OpenAiInterpreter
 
     /// <summary>
     /// The payload is cut down to keep the prompt bounded: 12 features, contacts and mates, 8 face
-    /// refs per feature, 6 highlight images and 600 characters of geometry per component.
+    /// refs per feature, 6 highlight images and 600 characters of geometry per feature.
     /// </summary>
     private static string BuildComponentFunctionIntroductionPrompt(IReadOnlyList<ComponentPromptPlan> plans, DiagnosticContextArtifacts diagnosticContext)
     {
