@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -123,40 +122,6 @@ internal static partial class OpenAiInterpreter
     {
         Console.Error.WriteLine(message);
         return 1;
-    }
-
-    /// <summary>
-    /// Runs another project in Release mode through dotnet run and captures its output. Everything
-    /// after "--" is passed to that program, not to dotnet.
-    /// </summary>
-    private static StepResult RunProjectWithCapture(string root, string projectRelativePath, IReadOnlyList<string> forwardedArgs)
-    {
-        var projectPath = Path.Combine(root, projectRelativePath.Replace('\\', Path.DirectorySeparatorChar));
-        if (!File.Exists(projectPath)) throw new FileNotFoundException("Project not found: " + projectPath);
-        var psi = new ProcessStartInfo("dotnet")
-        {
-            WorkingDirectory = root,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true
-        };
-        psi.ArgumentList.Add("run");
-        psi.ArgumentList.Add("--project");
-        psi.ArgumentList.Add(projectPath);
-        psi.ArgumentList.Add("-c");
-        psi.ArgumentList.Add("Release");
-        psi.ArgumentList.Add("--");
-        foreach (var arg in forwardedArgs) psi.ArgumentList.Add(arg);
-        using var process = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start project: " + projectRelativePath);
-        // Stderr is drained in the background while stdout is read, so a child that fills the
-        // stderr pipe first cannot block. Both reads end before WaitForExit, so the exit code is
-        // read only after the streams close.
-        var stderrTask = process.StandardError.ReadToEndAsync();
-        var stdout = process.StandardOutput.ReadToEnd();
-        var stderr = stderrTask.GetAwaiter().GetResult();
-        process.WaitForExit();
-        return new StepResult { Project = projectRelativePath, ExitCode = process.ExitCode, StandardOutput = stdout, StandardError = stderr };
     }
 
     private static string Summarize(string text)

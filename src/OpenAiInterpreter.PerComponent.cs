@@ -164,7 +164,7 @@ internal static partial class OpenAiInterpreter
                     .Select(item => (JsonNode?)BuildFunctionalGroupAllFaceHighlightPlanGroup(item.Id, "functional_group_evidence/" + SanitizeFileName(item.Id), item.Members))
                     .ToArray())
             });
-            renderStep = RunProjectWithCapture(root, sectionBrepExtractorProject, new[]
+            renderStep = Program.RunForwardResult(root, sectionBrepExtractorProject, new[]
             {
                 ReadModelPathFromStructure(structureGraphPath),
                 "--all-face-highlight-plan",

@@ -676,7 +676,7 @@ internal sealed class Program
     /// Runs "dotnet run -c Release" on the project from the root. A missing project throws, and
     /// Main turns that into exit code 1.
     /// </summary>
-    private static StepResult RunForwardResult(string root, string projectRelativePath, IReadOnlyList<string> forwardedArgs)
+    internal static StepResult RunForwardResult(string root, string projectRelativePath, IReadOnlyList<string> forwardedArgs)
     {
         var projectPath = Path.Combine(root, projectRelativePath.Replace('\\', Path.DirectorySeparatorChar));
         if (!File.Exists(projectPath))
